@@ -11,7 +11,7 @@ namespace SensorHub.MultiLeak
         public double multiForwardFlow { get => multiForwardFlow1; set => multiForwardFlow1 = value; }
         public double multiBackwardFlow { get => multiBackwardFlow1; set => multiBackwardFlow1 = value; }
 
-        public MultiLeakFlowDatasJson(string uptime, double multiFlow, double multiForwardFlow, double multiBackwardFlow)
+        public MultiLeakFlowDatasJson(string uptime, double multiForwardFlow, double multiBackwardFlow, double multiFlow)
         {
             this.uptime = uptime;
             this.multiFlow = multiFlow;

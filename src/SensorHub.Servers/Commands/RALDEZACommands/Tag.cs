@@ -1,0 +1,7 @@
+namespace SensorHub.Servers.Commands.RALDEZACommands
+{
+    public abstract class Tag
+    {
+        public string Oid { get; set; }
+    }
+}

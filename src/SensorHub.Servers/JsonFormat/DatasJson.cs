@@ -1,0 +1,7 @@
+namespace SensorHub.Servers.JsonFormat
+{
+    public class DatasJson
+    {
+        public string uptime { get; set; }
+    }
+}
