@@ -175,8 +175,8 @@ namespace SensorHub.Tests
             using TcpClient client = Send(Line("410000000001", "0481", Date));
             string json = NextJson();
             Assert.Contains("\"mType\":\"SetResponse\",\"devType\":\"MultiLeak\",\"devCode\":\"410000000001\",\"mBody\":{\"10000062\":\"0005\"}", json);
-            Assert.False(redis.KeyExists("410000000001-1"));
             byte[] frame = ReadFrame(client, 38);
+            Assert.False(redis.KeyExists("410000000001-1"));
             redis.KeyDelete("410000000001-2");
             AssertHeader(frame, 36, "410000000001", 3, "0381");
             Assert.Equal("100000630002" + "0A0B", Convert.ToHexString(frame, 28, 8));
