@@ -1,3 +1,4 @@
+using System;
 using System.Configuration;
 using StackExchange.Redis;
 
@@ -5,7 +6,8 @@ namespace SensorHub.Servers
 {
     public class RedisHelper
     {
-        private static ConnectionMultiplexer conn;
+        //连接断开后在后台自动重连
+        private static readonly Lazy<ConnectionMultiplexer> conn = new Lazy<ConnectionMultiplexer>(() => ConnectionMultiplexer.Connect(ConfigurationManager.AppSettings["RedisServer"] + ",abortConnect=false"));
         private readonly int db;
 
         public RedisHelper(int db)
@@ -16,20 +18,7 @@ namespace SensorHub.Servers
         //连接不上Redis时为null
         public ConnectionMultiplexer Conn
         {
-            get
-            {
-                if (conn == null)
-                {
-                    try
-                    {
-                        conn = ConnectionMultiplexer.Connect(ConfigurationManager.AppSettings["RedisServer"]);
-                    }
-                    catch (RedisConnectionException)
-                    {
-                    }
-                }
-                return conn;
-            }
+            get { return conn.Value.IsConnected ? conn.Value : null; }
         }
 
         public string StringGet(string key)
