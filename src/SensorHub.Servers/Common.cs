@@ -138,6 +138,9 @@ namespace SensorHub.Servers
         {
             RedisHelper redis = new RedisHelper(0);
             string config = redis.StringGet(key);
+            //取不到配置（已删除或连接不上Redis）时不发送
+            if (config == null)
+                return;
             String json = JsonConvert.SerializeObject(new Json("SetResponse", devName, key.Split('-')[0], JsonConvert.DeserializeObject(config), DateTimeOffset.Now.ToUnixTimeMilliseconds()));
             if (SendMessage(json))
             {

@@ -28,7 +28,7 @@ namespace SensorHub.Servers
 
         public bool KeyDelete(string key)
         {
-            return Conn.GetDatabase(db).KeyDelete(key);
+            return Conn != null && Conn.GetDatabase(db).KeyDelete(key);
         }
     }
 }

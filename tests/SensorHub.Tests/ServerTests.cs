@@ -181,5 +181,12 @@ namespace SensorHub.Tests
             AssertHeader(frame, 36, "410000000001", 3, "0381");
             Assert.Equal("100000630002" + "0A0B", Convert.ToHexString(frame, 28, 8));
         }
+
+        [Fact]
+        public void SetResponse_for_a_config_no_longer_queued_sends_nothing()
+        {
+            Common.sendSetResponse(new RaldezaSession(), "410000000098-1", "MultiLeak");
+            Assert.False(thirdParty.Pending());
+        }
     }
 }
