@@ -4,7 +4,7 @@ using System.Threading;
 using SuperSocket.SocketBase;
 using SensorHub.Servers;
 
-namespace SensorHub.Task2Device.Atm2Socket
+namespace SensorHub
 {
     class Program
     {
