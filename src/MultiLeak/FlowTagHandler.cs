@@ -47,9 +47,8 @@ namespace SensorHub.MultiLeak
         private float strHexToFloat(string src)
         {
             if (src.Length != 8) return 0;
-            byte[] test = { byte.Parse(src.Substring(0, 2), NumberStyles.HexNumber), byte.Parse(src.Substring(2, 2), NumberStyles.HexNumber), byte.Parse(src.Substring(4, 2), NumberStyles.HexNumber), byte.Parse(src.Substring(6, 2), NumberStyles.HexNumber) };
-            float t = BitConverter.ToSingle(test, 0);
-            return t;
+            byte[] bytes = { byte.Parse(src.Substring(0, 2), NumberStyles.HexNumber), byte.Parse(src.Substring(2, 2), NumberStyles.HexNumber), byte.Parse(src.Substring(4, 2), NumberStyles.HexNumber), byte.Parse(src.Substring(6, 2), NumberStyles.HexNumber) };
+            return BitConverter.ToSingle(bytes, 0);
         }
     }
 }

@@ -133,12 +133,12 @@ namespace SensorHub.MultiLeak
                                 handler.resolve(tag,session);
                                 DateTime ctime_d = Convert.ToDateTime(ctime + " " + handler.CollecTime);
                                 datasList.Clear();
-                                for (int count = 0; count < (handler.DataList as List<Object>).Count / 3; count++)
+                                for (int count = 0; count < handler.DataList.Count / 3; count++)
                                 {
-                                    DateTime time = ctime_d.AddMinutes((double)(count * handler.Interval));
+                                    DateTime time = ctime_d.AddMinutes(count * handler.Interval);
                                     String jsontime = time.ToString("yyyy") + time.ToString("MM") + time.ToString("dd") + time.ToString("HH") + time.ToString("mm") + time.ToString("ss");
                                     cellTime = jsontime;
-                                    datasList.Add(new MultiLeakFlowDatasJson(cellTime, (float)(handler.DataList as List<Object>)[count * 3], (float)(handler.DataList as List<Object>)[count * 3 + 1], (float)(handler.DataList as List<Object>)[count * 3 + 2]));
+                                    datasList.Add(new MultiLeakFlowDatasJson(cellTime, (float)handler.DataList[count * 3], (float)handler.DataList[count * 3 + 1], (float)handler.DataList[count * 3 + 2]));
                                 }
                                 sendMessage(session, "MultiLeakFlow", devCode, -1, null, datasList, null);
                             }
@@ -149,12 +149,12 @@ namespace SensorHub.MultiLeak
                                 handler.resolve(tag,session);
                                 DateTime ctime_d = Convert.ToDateTime(ctime + " " + handler.CollecTime);
                                 datasList.Clear();
-                                for (int count = 0;count< (handler.DataList as List<Object>).Count; count++)
+                                for (int count = 0;count< handler.DataList.Count; count++)
                                 {
-                                    DateTime time = ctime_d.AddMinutes((double)(count * handler.Interval));
+                                    DateTime time = ctime_d.AddMinutes(count * handler.Interval);
                                     String jsontime = time.ToString("yyyy") + time.ToString("MM") + time.ToString("dd") + time.ToString("HH") + time.ToString("mm") + time.ToString("ss");
                                     cellTime = jsontime;
-                                    datasList.Add(new MultiLeakPressureDatasJson(cellTime, (float)(handler.DataList as List<Object>)[count]));
+                                    datasList.Add(new MultiLeakPressureDatasJson(cellTime, (float)handler.DataList[count]));
                                 }
                                 sendMessage(session, "MultiLeakPressure", devCode, -1, null, datasList, null);
                             }
@@ -165,12 +165,12 @@ namespace SensorHub.MultiLeak
                                 handler.resolve(tag,session);
                                 DateTime ctime_d = Convert.ToDateTime(ctime + " " + handler.CollecTime);
                                 datasList.Clear();
-                                for (int count = 0;count < (handler.DataList as List<Object>).Count; count++)
+                                for (int count = 0;count < handler.DataList.Count; count++)
                                 {
-                                    DateTime time = ctime_d.AddMinutes((double)(count * handler.Interval));
+                                    DateTime time = ctime_d.AddMinutes(count * handler.Interval);
                                     String jsontime = time.ToString("yyyy") + time.ToString("MM") + time.ToString("dd") + time.ToString("HH") + time.ToString("mm") + time.ToString("ss");
                                     cellTime = jsontime;
-                                    datasList.Add(new MultiLeakNoiseDatasJson(cellTime, (double)(handler.DataList as List<Object>)[count]));
+                                    datasList.Add(new MultiLeakNoiseDatasJson(cellTime, (double)handler.DataList[count]));
                                 }
                                 sendMessage(session, "MultiLeakNoise", devCode, -1, null, datasList, null);
                             }
@@ -243,7 +243,7 @@ namespace SensorHub.MultiLeak
             }
             sendMessage(session, "MultiLeak", devCode, -1, eventlist, null, null);
             byte[] respType = new byte[2];
-            respType[0] = Common.getRespOperType(opt, source == "433" ? true : false);//状态
+            respType[0] = Common.getRespOperType(opt, source == "433");//状态
             respType[1] = 0x81;//无请求
             if (respType[0] == 0xff)
                 return;
@@ -420,7 +420,7 @@ namespace SensorHub.MultiLeak
         {
             short num = short.Parse(pduType, System.Globalization.NumberStyles.HexNumber);
             int val = num & 0x0080;
-            return val == 0x0080 ? true : false;
+            return val == 0x0080;
         }
         private string getMultiLeakAlarm(int state)
         {
