@@ -4,12 +4,9 @@ namespace SensorHub.MultiLeak
 {
     public class MultiLeakFlowDatasJson : DatasJson
     {
-        private double multiFlow1;
-        private double multiForwardFlow1;
-        private double multiBackwardFlow1;
-        public double multiFlow { get => multiFlow1; set => multiFlow1 = value; }
-        public double multiForwardFlow { get => multiForwardFlow1; set => multiForwardFlow1 = value; }
-        public double multiBackwardFlow { get => multiBackwardFlow1; set => multiBackwardFlow1 = value; }
+        public double multiFlow { get; set; }
+        public double multiForwardFlow { get; set; }
+        public double multiBackwardFlow { get; set; }
 
         public MultiLeakFlowDatasJson(string uptime, double multiForwardFlow, double multiBackwardFlow, double multiFlow)
         {

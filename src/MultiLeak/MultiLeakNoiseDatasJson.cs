@@ -4,8 +4,7 @@ namespace SensorHub.MultiLeak
 {
     public class MultiLeakNoiseDatasJson : DatasJson
     {
-        private double multiNoise1;
-        public double multiNoise { get => multiNoise1; set => multiNoise1 = value; }
+        public double multiNoise { get; set; }
 
         public MultiLeakNoiseDatasJson(string uptime, double multiNoise)
         {

@@ -4,8 +4,7 @@ namespace SensorHub.MultiLeak
 {
     public class MultiLeakPressureDatasJson : DatasJson
     {
-        private double multiPressure1;
-        public double multiPressure { get => multiPressure1; set => multiPressure1 = value; }
+        public double multiPressure { get; set; }
 
         public MultiLeakPressureDatasJson(string uptime, double multiPressure)
         {
